@@ -1,7 +1,5 @@
 using AssetsTools.NET;
 using AssetsTools.NET.Extra;
-using Gameloop.Vdf;
-using Gameloop.Vdf.Linq;
 using Microsoft.Win32;
 using Mono.Cecil;
 using Newtonsoft.Json.Linq;
