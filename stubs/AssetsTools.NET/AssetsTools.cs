@@ -191,17 +191,17 @@ namespace AssetsTools.NET.Extra
 
         public static TextureFile ReadTextureFile(AssetTypeValueField field)
         {
-            var image = field.Get("image data").GetValue()?.value;
+            var image = field.Get("image data").GetValue().value;
             var stream = field.Get("m_StreamData");
             return new TextureFile
             {
                 m_Width = field.Get("m_Width").GetValue().AsInt(),
                 m_Height = field.Get("m_Height").GetValue().AsInt(),
                 m_TextureFormat = field.Get("m_TextureFormat").GetValue().AsInt(),
-                imageData = image is AssetTypeByteArray bytes ? bytes.data : Convert.FromBase64String((string)image ?? ""),
-                offset = stream.Get("offset").GetValue()?.AsInt64() ?? 0,
-                size = stream.Get("size").GetValue()?.AsInt() ?? 0,
-                path = stream.Get("path").GetValue()?.AsString(),
+                imageData = image is AssetTypeByteArray bytes ? bytes.data : Convert.FromBase64String((string)image),
+                offset = stream.Get("offset").GetValue().AsInt64(),
+                size = stream.Get("size").GetValue().AsInt(),
+                path = stream.Get("path").GetValue().AsString(),
             };
         }
 
