@@ -56,11 +56,11 @@ namespace DinkumTool.Utils
             List<AssetFileInfoEx> texture2Ds = AssetHelper.GetAssetsOfType(fileInstance.table, 28);
             foreach (var texture2DInfo in texture2Ds)
             {
-                AssetTypeValueField texture2DtBaseField = manager.GetTypeInstance(fileInstance.file, texture2DInfo, false).GetBaseField(0);
-                AssetTypeValueField m_Name = texture2DtBaseField.Get("m_Name");
+                AssetTypeValueField texture2DBaseField = manager.GetTypeInstance(fileInstance.file, texture2DInfo, false).GetBaseField(0);
+                AssetTypeValueField m_Name = texture2DBaseField.Get("m_Name");
                 if (GetName(m_Name).Equals(Texture2DName))
                 {
-                    var texture = TextureFile.ReadTextureFile(texture2DtBaseField);
+                    var texture = TextureFile.ReadTextureFile(texture2DBaseField);
 
                     // Reads the pixels, following m_StreamData into a resource file if the texture
                     // is streamed, so the bytes can be embedded below.
@@ -71,7 +71,7 @@ namespace DinkumTool.Utils
                     oldAtvf.Get("image data").GetValue().Set(eDataByte);
                     oldAtvf.Get("m_Width").GetValue().Set(width);
                     oldAtvf.Get("m_Height").GetValue().Set(height);
-                    oldAtvf.Get("m_CompleteImageSize").GetValue().Set(texture2DtBaseField.Get("m_CompleteImageSize").GetValue().AsInt());
+                    oldAtvf.Get("m_CompleteImageSize").GetValue().Set(texture2DBaseField.Get("m_CompleteImageSize").GetValue().AsInt());
                     // Offset 0, size 0 and an empty path mark the data as held inline in "image
                     // data" rather than in an external stream.
                     oldAtvf.Get("m_StreamData").Get("offset").GetValue().Set(0);
