@@ -67,8 +67,8 @@ namespace DinkumTool.Utils
                     byte[] data = texture.GetTextureData(fileInstance);
                     int width = texture.m_Width;
                     int height = texture.m_Height;
-                    var eDataByte = new AssetTypeByteArray(TextureFile.Encode(data, (TextureFormat)texture.m_TextureFormat, width, height));
-                    oldAtvf.Get("image data").GetValue().Set(eDataByte);
+                    var imageData = new AssetTypeByteArray(TextureFile.Encode(data, (TextureFormat)texture.m_TextureFormat, width, height));
+                    oldAtvf.Get("image data").GetValue().Set(imageData);
                     oldAtvf.Get("m_Width").GetValue().Set(width);
                     oldAtvf.Get("m_Height").GetValue().Set(height);
                     oldAtvf.Get("m_CompleteImageSize").GetValue().Set(texture2DBaseField.Get("m_CompleteImageSize").GetValue().AsInt());
